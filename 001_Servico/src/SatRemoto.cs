@@ -1,0 +1,239 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Servico 
+{
+/// <summary>
+/// Remote driver: each command opens a new TCP connection to the configured station, sends one
+/// pipe-separated text line and reads a single reply. No lock is taken here, so serialising device
+/// access is the station's job.
+/// </summary>
+public class SatRemoto : ISAT
+{
+    /// <summary>
+    /// Stays empty until defineServidorSat runs. IPAddress.Parse then throws on every command, so
+    /// the server must be set first.
+    /// </summary>
+    private string _IpServidorSAT = "";
+    private string executaComandoRemoto(string pComando)
+    {
+        int bytesReceived = 0;
+        string result = "";
+        try
+        {
+            Socket _clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            // Port 31001 is fixed, so the station must listen there.
+            _clientSocket.Connect(new IPEndPoint(IPAddress.Parse(_IpServidorSAT), 31001));
+            // ASCII encoding turns every non-ASCII character in sale or cancellation data into
+            // '?'. The reply is decoded the same way.
+            _clientSocket.Send(Encoding.ASCII.GetBytes(pComando));
+            Byte[] buffer = new byte[2*1024*1024]; // Buffer de 2 Megabytes
+            // A single Receive returns whatever has arrived so far, up to 2 MB. A reply split
+            // across TCP segments comes back truncated, and anything over 2 MB is cut off. A
+            // return of 0 means the peer closed the connection and yields "".
+            bytesReceived = _clientSocket.Receive(buffer);
+            result = Encoding.ASCII.GetString(buffer, 0, bytesReceived);
+            // Close is skipped when Connect, Send or Receive throws, so the socket is left for the
+            // finalizer.
+            _clientSocket.Close();
+            return result;
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }  
+    
+    /// <summary>
+    /// Accepts either an IP literal or a host name. Names go through Util.GetIP4Address, whose
+    /// result must still parse as an IPv4 address when the next command runs.
+    /// </summary>
+    public void defineServidorSat(string pServidor)
+    {
+        if (Servico.Util.verificaIpValido(pServidor))
+            _IpServidorSAT = pServidor;
+        else
+           _IpServidorSAT = Servico.Util.GetIP4Address(pServidor);
+    }
+
+    public string consultarStatusOperacional(int numeroSessao, string codigoDeAtivacao)
+    {
+        try
+        {
+            // The frame is the command name followed by fields joined with '|'. No escaping is
+            // done, so a '|' inside any argument shifts the fields the station reads.
+            return executaComandoRemoto("ConsultarStatusOperacional|" + numeroSessao.ToString() + "|" + codigoDeAtivacao);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string ativarSAT(int numeroSessao, string codigoDeAtivacao, string CNPJ)
+    {
+        try
+        {
+            // Only the session, code and CNPJ are sent. The sub-command and UF are not part of
+            // this frame.
+            return executaComandoRemoto("AtivarSAT|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + CNPJ);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string comunicarCertificadoICPBRASIL(int numeroSessao, string codigoDeAtivacao, string certificado)
+    {
+        try
+        {
+            return executaComandoRemoto("ComunicarCertificadoICPBRASIL|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + certificado);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string enviarDadosVenda(int numeroSessao, string codigoDeAtivacao, string dadosVenda)
+    {
+        try
+        {
+            return executaComandoRemoto("EnviarDadosVenda|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + dadosVenda);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+        
+    }
+    public string cancelarUltimaVenda(int numeroSessao, string codigoDeAtivacao, string chave, string dadosCancelamento)
+    {
+
+        try
+        {
+            return executaComandoRemoto("CancelarUltimaVenda|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + chave + "|" + dadosCancelamento);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string consultarSAT(int numeroSessao)
+    {
+        try
+        {
+            return executaComandoRemoto("ConsultarSAT|" + numeroSessao.ToString());
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string testeFimAFim(int numeroSessao, string codigoDeAtivacao, string dadosVenda)
+    {
+        try
+        {
+            return executaComandoRemoto("TesteFimAFim|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + dadosVenda);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string consultarNumeroSessao(int numeroSessao, string codigoDeAtivacao, int cNumeroDeSessao)
+    {
+        try
+        {
+            return executaComandoRemoto("ConsultarNumeroSessao|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + cNumeroDeSessao.ToString());
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string configurarInterfaceDeRede(int numeroSessao, string codigoDeAtivacao, string dadosConfiguracao)
+    {
+        try
+        {
+            return executaComandoRemoto("ConfigurarInterfaceDeRede|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + dadosConfiguracao);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string associarAssinatura(int numeroSessao, string codigoDeAtivacao, string CNPJvalue, string assinaturaCNPJs)
+    {
+        try
+        {
+            return executaComandoRemoto("AssociarAssinatura|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + CNPJvalue + "|" + assinaturaCNPJs);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string atualizarSoftwareSAT(int numeroSessao, string codigoDeAtivacao)
+    {
+        try
+        {
+            return executaComandoRemoto("AtualizarSoftwareSAT|" + numeroSessao.ToString() + "|" + codigoDeAtivacao);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string extrairLogs(int numeroSessao, string codigoDeAtivacao)
+    {
+        try
+        {
+            return executaComandoRemoto("ExtrairLogs|" + numeroSessao.ToString() + "|" + codigoDeAtivacao);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string bloquearSAT(int numeroSessao, string codigoDeAtivacao)
+    {
+        try
+        {
+            return executaComandoRemoto("BloquearSAT|" + numeroSessao.ToString() + "|" + codigoDeAtivacao);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    } 
+    public string desbloquearSAT(int numeroSessao, string codigoDeAtivacao)
+    {
+        try
+        {
+            return executaComandoRemoto("DesbloquearSAT|" + numeroSessao.ToString() + "|" + codigoDeAtivacao);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string trocarCodigoDeAtivacao(int numeroSessao, string codigoDeAtivacao, string opcao, string novoCodigo, string confNovoCodigo)
+    {
+        try
+        {
+            return executaComandoRemoto("TrocarCodigoDeAtivacao|" + numeroSessao.ToString() + "|" + codigoDeAtivacao + "|" + opcao + "|" + novoCodigo + "|" + confNovoCodigo);
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+    }
+    public string consultarUltimaSessaoFiscal(int numeroSessao, string codigoDeAtivacao) 
+    {
+        // Not forwarded to the station. It always returns "", although both local drivers
+        // implement this command.
+        return "";
+    }
+}
+}
