@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Hardware.Impressora.NaoFiscal;
+using SATLib;
 
 namespace Servico
 {

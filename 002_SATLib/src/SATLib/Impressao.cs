@@ -22,9 +22,6 @@ namespace SATLib
 			{
 				switch (pModeloImpressora)
 				{
-					case Modelo.Bematech:
-						this._Impressora = new Bematech(pPorta, pVelocidade);
-						break;
                     case Modelo.Epson:
 					// Epson and Elgin have no driver of their own and share EscGenerica with the
 					// generic model.
@@ -35,6 +32,8 @@ namespace SATLib
                     case Modelo.SpoolEscPos:
                         this._Impressora = new SpoolEscPos(pPorta, pVelocidade);
                         break;
+                    // SpoolEscBema is the Bematech (ESC/Bema) printer.
+                    case Modelo.Bematech:
                     case Modelo.SpoolEscBema:
                         this._Impressora = new SpoolEscBema(pPorta, pVelocidade);
                         break;
@@ -61,6 +60,7 @@ namespace SATLib
 				this._Impressora.imprimeCFe(pCfe);
 
 				Util.Log("Antes de publicar a mensagem");
+				Publicacao.messageHub.Publish(new Mensagem(this));
 			}
 			catch (Exception e)
             {

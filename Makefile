@@ -1,0 +1,14 @@
+# make test: builds the three parts, the tests and the stand-ins of stubs/, then runs every test
+# under Mono. make build: the build alone.
+NUGET_PACKAGES ?= $(HOME)/.nuget/packages
+XUNIT = $(NUGET_PACKAGES)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+TESTS = tests/bin/Debug/net48/Tests.dll
+
+.PHONY: build test
+
+build:
+	dotnet build tests/Tests.csproj -nologo -v q
+
+test: build
+	@mono $(XUNIT) $(TESTS) -noappdomain -parallel none > tests/bin/resultado.txt; rc=$$?; cat tests/bin/resultado.txt; \
+	awk '/Total:/ { gsub(",", ""); print $$3 - $$5 - $$7 - $$9 " passed, " $$5 + $$7 " failed, " $$9 " skipped" }' tests/bin/resultado.txt; exit $$rc
