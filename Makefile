@@ -6,7 +6,12 @@ TESTS = tests/bin/Debug/net48/Tests.dll
 
 .PHONY: build test
 
-build:
+STUBS = stubs/sat/libsat.so
+
+stubs/sat/libsat.so: stubs/sat/sat.c
+	gcc -shared -fPIC -O2 -Wall -o $@ $<
+
+build: $(STUBS)
 	dotnet build tests/Tests.csproj -nologo -v q
 
 test: build
