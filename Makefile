@@ -18,7 +18,9 @@ $(STUBS):
 build: $(STUBS)
 	dotnet build tests/Tests.csproj -nologo -v q
 	dotnet build 002_SATLib/exemplo/Exemplo.csproj -nologo -v q
+	dotnet build 003_WInteg/exemplo/Exemplo.csproj -nologo -v q
 
 test: build
-	@LD_PRELOAD=$(CURDIR)/stubs/serial/libmodemlinhas.so mono $(XUNIT) $(TESTS) -noappdomain -parallel none > tests/bin/resultado.txt; rc=$$?; cat tests/bin/resultado.txt; \
+	bash 003_WInteg/banco/prepara.sh tests/bin
+	@MONO_IOMAP=all LD_PRELOAD=$(CURDIR)/stubs/serial/libmodemlinhas.so mono $(XUNIT) $(TESTS) -noappdomain -parallel none > tests/bin/resultado.txt; rc=$$?; cat tests/bin/resultado.txt; \
 	awk '/Total:/ { gsub(",", ""); print $$3 - $$5 - $$7 - $$9 " passed, " $$5 + $$7 " failed, " $$9 " skipped" }' tests/bin/resultado.txt; exit $$rc

@@ -18,11 +18,18 @@ namespace WInteg
 
         public string IniReadValue(string Section, string Key)
         {
-            if (!File.Exists(path))
+            string[] linhas;
+            try
+            {
+                linhas = File.ReadAllLines(path);
+            }
+            catch (IOException)
+            {
                 return "";
+            }
 
             string secao = null;
-            foreach (string linha in File.ReadAllLines(path))
+            foreach (string linha in linhas)
             {
                 string texto = linha.Trim();
                 if (texto.StartsWith("[") && texto.EndsWith("]"))
