@@ -30,10 +30,11 @@ public class SatRemoto : ISAT
             // '?'. The reply is decoded the same way.
             _clientSocket.Send(Encoding.ASCII.GetBytes(pComando));
             Byte[] buffer = new byte[2*1024*1024]; // Buffer de 2 Megabytes
-            // A single Receive returns whatever has arrived so far, up to 2 MB. A reply split
-            // across TCP segments comes back truncated, and anything over 2 MB is cut off. A
-            // return of 0 means the peer closed the connection and yields "".
-            bytesReceived = _clientSocket.Receive(buffer);
+            // The station closes the connection after its reply, so reading goes on until Receive
+            // returns 0; a reply split across TCP segments is joined. Anything over 2 MB is cut off.
+            int lidos;
+            while (bytesReceived < buffer.Length && (lidos = _clientSocket.Receive(buffer, bytesReceived, buffer.Length - bytesReceived, SocketFlags.None)) > 0)
+                bytesReceived += lidos;
             result = Encoding.ASCII.GetString(buffer, 0, bytesReceived);
             // Close is skipped when Connect, Send or Receive throws, so the socket is left for the
             // finalizer.
