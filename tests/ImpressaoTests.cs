@@ -81,8 +81,13 @@ namespace Tests
             CFe cfe = VendaEmitida(dir, out qr);
             string arquivo = Spool(dir);
             string chave = Util.formataNumCFeEspacos(cfe.infCFe.Id.Replace("CFe", ""));
+            var avisados = new System.Collections.Generic.List<object>();
+            var token = Publicacao.messageHub.Subscribe<Mensagem>(m => avisados.Add(m.Sender), true);
 
-            new Impressao(Impressao.Modelo.SpoolEscPos, "Recibo", "9600").imprimeExtratoVendaSat(cfe);
+            var impressao = new Impressao(Impressao.Modelo.SpoolEscPos, "Recibo", "9600");
+            impressao.imprimeExtratoVendaSat(cfe);
+            Publicacao.messageHub.Unsubscribe<Mensagem>(token);
+            Assert.Equal(new object[] { impressao }, avisados);
             string escPos = Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(arquivo));
             Assert.Contains("CUPOM FISCAL ELETRONICO - SAT", escPos);
             Assert.Contains("1 7891 CAFE 3 UN X 4.50", escPos);

@@ -35,7 +35,12 @@ namespace Tests
             }
         }
 
-        public static string Venda(string cpf = "12345678909")
+        public static string Venda()
+        {
+            return new SAT().SerializaXml(CFeVenda());
+        }
+
+        public static CFe CFeVenda()
         {
             var cfe = new CFe();
             cfe.infCFe.ide.CNPJ = "22222222000191";
@@ -44,7 +49,7 @@ namespace Tests
             cfe.infCFe.emit.CNPJ = Cnpj;
             cfe.infCFe.emit.IE = "111111111111";
             cfe.infCFe.emit.indRatISSQN = "N";
-            cfe.infCFe.dest.CPF = cpf;
+            cfe.infCFe.dest.CPF = "12345678909";
             var item = new det { nItem = "1" };
             item.prod.cProd = "7891";
             item.prod.xProd = "CAFE";
@@ -56,12 +61,12 @@ namespace Tests
             item.prod.indRegra = "A";
             item.prod.vDesc = "0.50";
             item.imposto.ICMS = new ICMS { ICMS00 = new ICMS00 { Orig = "0", CST = "00", pICMS = "18.00" } };
-            item.imposto.PIS = new PIS { PISSN = new PISSN { CST = "49" } };
-            item.imposto.COFINS = new COFINS { COFINSSN = new COFINSSN { CST = "49" } };
+            item.imposto.PIS = new PIS { PISAliq = new PISAliq { CST = "01", vBC = "13.50", pPIS = "0.0165" } };
+            item.imposto.COFINS = new COFINS { COFINSOutr = new COFINSOutr { CST = "99", qBCProd = "3.0000", vAliqProd = "0.5000" } };
             cfe.infCFe.det.Add(item);
             cfe.infCFe.total.DescAcrEntr = new DescAcrEntr { vDescSubtot = "1.00" };
             cfe.infCFe.pgto.MP.Add(new MP { cMP = "01", vMP = "20.00" });
-            return new SAT().SerializaXml(cfe);
+            return cfe;
         }
 
     }
