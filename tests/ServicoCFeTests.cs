@@ -135,6 +135,36 @@ namespace Tests
         }
 
         [Fact]
+        public void SatRemoto_junta_a_resposta_que_chega_em_varios_segmentos()
+        {
+            var estacao = new TcpListener(System.Net.IPAddress.Loopback, ServicoCFe.PortaEstacao);
+            estacao.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            estacao.Start();
+            var atende = new Thread(() =>
+            {
+                using (var cliente = estacao.AcceptTcpClient())
+                {
+                    NetworkStream rede = cliente.GetStream();
+                    rede.Write(Encoding.ASCII.GetBytes("5|08000|SAT "), 0, 12);
+                    Thread.Sleep(200);
+                    rede.Write(Encoding.ASCII.GetBytes("em operacao.|||"), 0, 15);
+                }
+            });
+            atende.Start();
+            try
+            {
+                var remoto = new SatRemoto();
+                remoto.defineServidorSat("localhost");
+                Assert.Equal("5|08000|SAT em operacao.|||", remoto.consultarSAT(5));
+            }
+            finally
+            {
+                atende.Join();
+                estacao.Stop();
+            }
+        }
+
+        [Fact]
         public void Servico_remoto_vende_pela_estacao()
         {
             string dirEstacao = Configuracao("Emulador", "N");
