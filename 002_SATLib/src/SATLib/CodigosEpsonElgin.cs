@@ -3,7 +3,8 @@ using System.Linq;
 namespace SATLib
 {
     /// <summary>
-    /// ESC/POS sequences of the access key barcode and of the QR code, as text for ComandoTX.
+    /// ESC/POS sequences of the access key barcode and of the QR code, one char a byte: text for
+    /// ComandoTX, and the bytes EscPos sends.
     /// </summary>
     internal static class CodigosEscPos
     {
@@ -18,12 +19,12 @@ namespace SATLib
         }
 
         /// <summary>
-        /// GS ( k functions: module size, error correction, store the data, print.
+        /// GS ( k functions: module size pModulo, error correction level M, store the data, print.
         /// </summary>
-        public static string QrCode(string pTexto)
+        public static string QrCode(string pTexto, int pModulo)
         {
             int tamanho = pTexto.Length + 3;
-            return "\u001D(k\u0003\u00001C\u0004" + "\u001D(k\u0003\u00001E1" + "\u001D(k" + (char)(tamanho % 256) + (char)(tamanho / 256) + "1P0" + pTexto + "\u001D(k\u0003\u00001Q0" + "\r\n";
+            return "\u001D(k\u0003\u00001C" + (char)pModulo + "\u001D(k\u0003\u00001E1" + "\u001D(k" + (char)(tamanho % 256) + (char)(tamanho / 256) + "1P0" + pTexto + "\u001D(k\u0003\u00001Q0" + "\r\n";
         }
     }
 
@@ -39,7 +40,7 @@ namespace SATLib
 
         public void imprimeQrCodeCFe(string pTexto)
         {
-            this.ComandoTX(CodigosEscPos.QrCode(pTexto));
+            this.ComandoTX(CodigosEscPos.QrCode(pTexto, 4));
         }
     }
 
@@ -55,7 +56,7 @@ namespace SATLib
 
         public void imprimeQrCodeCFe(string pTexto)
         {
-            this.ComandoTX(CodigosEscPos.QrCode(pTexto));
+            this.ComandoTX(CodigosEscPos.QrCode(pTexto, 4));
         }
     }
 }

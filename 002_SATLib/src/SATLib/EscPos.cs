@@ -63,25 +63,15 @@ namespace SATLib
         /// </summary>
         public void PrintBarCode128C(string pCodigo)
         {
-            int pares = pCodigo.Length / 2;
-            var comando = new int[] { 29, 104, 81, 29, 119, 2, 29, 72, 0, 29, 107, 73, pares + 2, 123, 67 }.ToList();
-            for (int i = 0; i < pares; i++)
-                comando.Add(int.Parse(pCodigo.Substring(i * 2, 2)));
-            comando.Add(10);
-            SendCommand(comando.ToArray());
+            SendCommand(CodigosEscPos.CodBarras128C(pCodigo).Select(c => (int)c).ToArray());
         }
 
         /// <summary>
-        /// QR code through GS ( k: module size pTamanho, error correction level M, store, print.
+        /// QR code of module size pTamanho.
         /// </summary>
         public void PrintQrCode(string pTexto, int pTamanho)
         {
-            byte[] dados = _Codificacao.GetBytes(pTexto.Trim());
-            int tamanho = dados.Length + 3;
-            var comando = new int[] { 29, 40, 107, 3, 0, 49, 67, pTamanho, 29, 40, 107, 3, 0, 49, 69, 49, 29, 40, 107, tamanho % 256, tamanho / 256, 49, 80, 48 }.ToList();
-            comando.AddRange(dados.Select(b => (int)b));
-            comando.AddRange(new int[] { 29, 40, 107, 3, 0, 49, 81, 48, 10 });
-            SendCommand(comando.ToArray());
+            SendCommand(CodigosEscPos.QrCode(pTexto.Trim(), pTamanho).Select(c => (int)c).ToArray());
         }
     }
 }
