@@ -174,13 +174,14 @@ namespace Tests
             {
                 string dir = Configuracao("Remoto", "N", "localhost");
                 var remoto = new ServicoCFe(dir + "SatCfg.xml");
-                File.WriteAllText(dir + "integracao/cfe.sat", Venda);
+                File.WriteAllText(dir + "integracao/cfe.sat", Venda.Replace("Obrigado pela preferencia", "Promoção de verão"));
 
                 remoto.ProcessaPasta();
 
                 string[] ret = File.ReadAllText(dir + "integracao/cfe.ret").Split('|');
                 Assert.Equal("06000", ret[1]);
-                Assert.True(File.Exists(dir + "xml/" + ret[8] + ".xml"));
+                CFe cfe = Util.FromXml<CFe>(File.ReadAllText(dir + "xml/" + ret[8] + ".xml"));
+                Assert.Equal("Promoção de verão\nTrib aprox R$: 7.93 Fed\nFonte IBPT SP", cfe.infCFe.infAdic.infCpl);
             }
             finally
             {

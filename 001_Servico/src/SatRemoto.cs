@@ -23,23 +23,23 @@ public class SatRemoto : ISAT
         string result = "";
         try
         {
-            Socket _clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // Port 31001 is fixed, so the station must listen there.
-            _clientSocket.Connect(new IPEndPoint(IPAddress.Parse(_IpServidorSAT), 31001));
-            // ASCII encoding turns every non-ASCII character in sale or cancellation data into
-            // '?'. The reply is decoded the same way.
-            _clientSocket.Send(Encoding.ASCII.GetBytes(pComando));
-            Byte[] buffer = new byte[2*1024*1024]; // Buffer de 2 Megabytes
-            // The station closes the connection after its reply, so reading goes on until Receive
-            // returns 0; a reply split across TCP segments is joined. Anything over 2 MB is cut off.
-            int lidos;
-            while (bytesReceived < buffer.Length && (lidos = _clientSocket.Receive(buffer, bytesReceived, buffer.Length - bytesReceived, SocketFlags.None)) > 0)
-                bytesReceived += lidos;
-            result = Encoding.ASCII.GetString(buffer, 0, bytesReceived);
-            // Close is skipped when Connect, Send or Receive throws, so the socket is left for the
-            // finalizer.
-            _clientSocket.Close();
-            return result;
+            using (Socket _clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                // Port 31001 is fixed, so the station must listen there.
+                _clientSocket.Connect(new IPEndPoint(IPAddress.Parse(_IpServidorSAT), 31001));
+                // UTF-8 keeps the accented letters of sale and cancellation data; the reply is decoded
+                // the same way.
+                _clientSocket.Send(Encoding.UTF8.GetBytes(pComando));
+                Byte[] buffer = new byte[2*1024*1024]; // Buffer de 2 Megabytes
+                // The station closes the connection after its reply, so reading goes on until Receive
+                // returns 0; a reply split across TCP segments is joined. Anything over 2 MB is cut off.
+                int lidos;
+                while (bytesReceived < buffer.Length && (lidos = _clientSocket.Receive(buffer, bytesReceived, buffer.Length - bytesReceived, SocketFlags.None)) > 0)
+                    bytesReceived += lidos;
+                result = Encoding.UTF8.GetString(buffer, 0, bytesReceived);
+                // The socket is closed when the block ends, also when Connect, Send or Receive throws.
+                return result;
+            }
         }
         catch (Exception ex)
         {

@@ -325,8 +325,8 @@ namespace Servico
                         else
                             Thread.Sleep(20);
                     }
-                    string resposta = ExecutaQuadro(Encoding.ASCII.GetString(quadro.ToArray())) ?? "";
-                    byte[] saida = Encoding.ASCII.GetBytes(resposta);
+                    string resposta = ExecutaQuadro(Encoding.UTF8.GetString(quadro.ToArray())) ?? "";
+                    byte[] saida = Encoding.UTF8.GetBytes(resposta);
                     rede.Write(saida, 0, saida.Length);
                 }
                 catch (Exception e)
