@@ -106,8 +106,8 @@ namespace Tests
                     2, 2001, "11222333000181", 0.50m, 10.00m, 5.00m, 12.40m);
                 Executa(con, "insert into tblitensboleto (modulo_sistema, loja, chave, seq, produto, descr_completa, unidademedida, qtde_pecas, precounit, precototal) values ('V', @p0, @p1, @p2, @p3, @p4, 'UN', @p5, @p6, @p7)",
                     2, 2001, 1, "7891000100103", "CAFE", 1m, 15.90m, 15.90m);
-                Executa(con, "insert into tblitensboleto (modulo_sistema, loja, chave, seq, produto, descr_completa, unidademedida, qtde_pecas, precounit, precototal) values ('V', @p0, @p1, @p2, @p3, @p4, 'UN', @p5, @p6, @p7)",
-                    2, 2001, 2, "7894900011517", "REFRIGERANTE", 3m, 3.50m, 10.50m);
+                Executa(con, "insert into tblitensboleto (modulo_sistema, loja, chave, seq, produto, descr_completa, unidademedida, qtde_pecas, precounit, precototal, descascitem) values ('V', @p0, @p1, @p2, @p3, @p4, 'UN', @p5, @p6, @p7, @p8)",
+                    2, 2001, 2, "7894900011517", "REFRIGERANTE", 3m, 3.50m, 10.50m, -0.60m);
                 Executa(con, "insert into tblboletosat (chaveboleto, chavecfesat, qrcode) values (@p0, @p1, @p2)", 2001, "CHAVE2001", "QR2001");
             }
             Boleto boleto = Loja(dir, 2, PastaBanco);
@@ -119,9 +119,25 @@ namespace Tests
             Assert.Contains("dest|11222333000181||\r\n", venda);
             Assert.Contains("DescAcrEntr||0.50\r\n", venda);
             Assert.Contains("ICMSSN102|0|102\r\nPISSN|49\r\nCOFINSSN|49\r\n", venda);
-            Assert.Contains("ICMSSN900|2|900|2.56\r\nPISSN|49\r\nCOFINSSN|49\r\n", venda);
+            Assert.Contains("|UN|3.0000|3.50|A|0.60|\r\nICMSSN900|2|900|2.56\r\nPISSN|49\r\nCOFINSSN|49\r\n", venda);
             Assert.EndsWith("MP|02|10.00|\r\nMP|04|5.00|\r\nMP|99|12.40|\r\n", venda);
             Assert.Equal("CHAVE2001||11222333000181|QR2001", File.ReadAllText(dir + "cfecanc.sat"));
+        }
+
+        [Fact]
+        public void toNumeric_formata_numero_guardado_como_texto()
+        {
+            var cultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+                Assert.Equal("1234.50", "1234,5".toNumeric(2));
+                Assert.Equal("", "".toNumeric(2));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = cultura;
+            }
         }
     }
 }

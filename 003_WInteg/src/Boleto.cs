@@ -473,7 +473,7 @@ namespace WInteg
             "                    cast(tblitensboleto.precounit as numeric(15,3)) as vUnCom,\r\n" +
             "                    'A' as indRegra,\r\n" +
             "                    case\r\n" +
-            "                        when tblitensboleto.descascitem < 0 then cast(abs(tblitensboleto.descascitem*tblitensboleto.qtde_pecas) as numeric(15,3))\r\n" +
+            "                        when tblitensboleto.descascitem < 0 then cast(abs(tblitensboleto.descascitem) as numeric(15,3))\r\n" +
             "                        else null\r\n" +
             "                    end as vDesc,\r\n" +
             "                    /*ICMS:*/\r\n" +

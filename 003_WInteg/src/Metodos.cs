@@ -10,6 +10,10 @@ namespace WInteg
         {
             if (pString == null)
                 return null;
+            // A number held as text is read in the culture that wrote it, so the format applies.
+            decimal valor;
+            if (pString is string && decimal.TryParse((string)pString, NumberStyles.Number, CultureInfo.CurrentCulture, out valor))
+                pString = valor;
             // Sets culture for the whole calling thread, so later formatting there also uses
             // en-US.
             CultureInfo newCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
