@@ -80,6 +80,11 @@ namespace Tests
             Assert.True(File.Exists(dir + "imp.ini"));
             Util.AvisaFimImpressao();
             Assert.False(File.Exists(dir + "imp.ini"));
+
+            Util._SatCfg.DiretorioLog = Util._SatCfg.DiretorioIntegracao = dir + "falta/";
+            var log = System.Threading.Tasks.Task.Run(() => Assert.ThrowsAny<IOException>(() => Util.Log("sem pasta")));
+            var aviso = System.Threading.Tasks.Task.Run(() => Assert.ThrowsAny<IOException>(() => Util.AvisaInicioImpressao()));
+            Assert.True(System.Threading.Tasks.Task.WaitAll(new[] { log, aviso }, 20000));
         }
     }
 }

@@ -19,11 +19,10 @@ namespace SATLib
         public static void Log(string pStr)
         {
             var nomeArquivoLog = "Log_I_" + string.Format("{0:yyyyMMdd}", DateTime.Now) + ".txt";
-            // Busy-waits with no delay or timeout until the file can be opened for writing. A file
-            // that stays locked blocks this call forever.
-            while (IsFileOpen(_SatCfg.DiretorioLog + nomeArquivoLog))
-            {
-            }
+            // Waits up to two seconds for the file to be free; a file still locked, or a folder
+            // that is missing, then makes the StreamWriter below throw.
+            for (var espera = 0; espera < 100 && IsFileOpen(_SatCfg.DiretorioLog + nomeArquivoLog); espera++)
+                System.Threading.Thread.Sleep(20);
 
             using (var sw = new StreamWriter(_SatCfg.DiretorioLog + nomeArquivoLog, true))
             {
@@ -67,9 +66,9 @@ namespace SATLib
             {
                 return File.ReadAllText(pPathXml);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
             }
         }
 
@@ -215,9 +214,8 @@ namespace SATLib
         {
             var nomeArq = "imp.ini";
 
-            while (IsFileOpen(_SatCfg.DiretorioIntegracao + nomeArq))
-            {
-            }
+            for (var espera = 0; espera < 100 && IsFileOpen(_SatCfg.DiretorioIntegracao + nomeArq); espera++)
+                System.Threading.Thread.Sleep(20);
 
             using (var sw = new StreamWriter(_SatCfg.DiretorioIntegracao + nomeArq, true))
             {
