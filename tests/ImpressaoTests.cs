@@ -96,10 +96,49 @@ namespace Tests
 
             File.Delete(arquivo);
             new Impressao(Impressao.Modelo.Bematech, "Recibo", "9600").imprimeExtratoVendaSat(cfe);
-            string escBema = Encoding.UTF8.GetString(File.ReadAllBytes(arquivo));
+            string escBema = Encoding.GetEncoding(860).GetString(File.ReadAllBytes(arquivo));
+            Assert.Contains("CUPOM FISCAL ELETRÔNICO - SAT", escBema);
             Assert.Contains("CAFE", escBema);
             Assert.Contains("12.00", escBema);
             Assert.Contains(chave, escBema);
+            string digitos = cfe.infCFe.Id.Replace("CFe", "");
+            Assert.Contains("\u001Dk" + "I" + (char)22 + digitos.Substring(0, 22) + "\r\n", escBema);
+        }
+
+        [Fact]
+        public void Extrato_que_falha_nao_sai_no_proximo_trabalho_e_a_cultura_do_chamador_volta()
+        {
+            string dir = Ambiente.Novo();
+            string qr;
+            CFe cfe = VendaEmitida(dir, out qr);
+            CFe ieInvalida = Util.FromXml<CFe>(File.ReadAllText(dir + "XmlDecodificado.xml"));
+            ieInvalida.infCFe.emit.IE = "ISENTO";
+            string arquivo = Spool(dir);
+            var cultura = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+                foreach (var modelo in new[] { Impressao.Modelo.SpoolEscPos, Impressao.Modelo.SpoolEscBema })
+                {
+                    var impressao = new Impressao(modelo, "Recibo", "9600");
+                    impressao.imprimeExtratoVendaSat(cfe);
+                    Assert.Equal("pt-BR", Thread.CurrentThread.CurrentCulture.Name);
+
+                    Assert.Throws<FormatException>(() => impressao.imprimeExtratoVendaSat(ieInvalida));
+                    File.Delete(arquivo);
+                    impressao.imprimeTexto("depois da falha");
+                    string saida = File.ReadAllText(arquivo);
+                    Assert.Contains("depois da falha", saida);
+                    Assert.DoesNotContain(cfe.infCFe.emit.xNome, saida);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = cultura;
+            }
+
+            new SpoolEscBema("Recibo", "9600", 48, 64).imprimeTexto("colunas dadas");
+            Assert.Contains("colunas dadas", File.ReadAllText(arquivo));
         }
 
         [Fact]
@@ -150,6 +189,28 @@ namespace Tests
             string saidaElgin = File.ReadAllText(dir + "elgin.txt");
             Assert.Contains("[porta aberta a 115200 bps]", saidaElgin);
             Assert.Contains("QRCode da venda: " + cfe.infCFe.ide.assinaturaQRCODE, saidaElgin);
+        }
+
+        [Fact]
+        public void Epson_e_Elgin_montam_linhas_largas_e_fecham_a_porta_apos_falha()
+        {
+            string dir = Ambiente.Novo();
+            string qr;
+            CFe cfe = VendaEmitida(dir, out qr);
+            cfe.infCFe.emit.IE = "111111111111";
+            cfe.infCFe.emit.IM = "123456";
+            cfe.infCFe.det[0].prod.xProd = "CAFE TORRADO E MOIDO TRADICIONAL EMBALADO A VACUO 500G";
+
+            var epson = new SATLib.Epson(dir + "epson.txt", "9600");
+            epson.montaCabecalho(cfe);
+            epson.montaCorpo(cfe);
+            var elgin = new SATLib.Elgin(dir + "elgin.txt", "9600");
+            elgin.montaCabecalho(cfe);
+            elgin.montaCorpo(cfe);
+
+            epson.imprimeCFePorPathXML(dir + "nao-existe.xml");
+            Assert.Equal(0, epson.iRetorno);
+            Assert.Equal(0, SATLib.Epson.EPSON_FechaPorta());
         }
 
         [Fact]

@@ -107,7 +107,8 @@ namespace SATLib
             {
                 numColunas = NumColunasCondensado;
             }
-            numColunas = numColunas - tam;
+            // Visible text longer than the line gets no padding.
+            numColunas = Math.Max(0, numColunas - tam);
             resto = numColunas % 2;
             if (pCentraliza)
             {
@@ -194,10 +195,10 @@ namespace SATLib
                 // name. DiretorioBackupXmlCFe must therefore end with a path separator.
                 Log("EPSON_SAT_Imprimir(\"" + Util._SatCfg.DiretorioBackupXmlCFe + "XmlDecodificado.xml\", \"C\")");
                 iRetorno = EPSON_SAT_Imprimir(Util._SatCfg.DiretorioBackupXmlCFe + "XmlDecodificado.xml", "C");
-                // When the driver reports failure, the method returns before the closing
-                // FechaPorta call.
+                // When the driver reports failure, the port is closed and the method returns.
                 if (iRetorno != 1)
                 {
+                    FechaPorta();
                     return;
                 }
 
@@ -240,6 +241,7 @@ namespace SATLib
                 iRetorno = EPSON_SAT_Imprimir(pPath, "C");
                 if (iRetorno != 1)
                 {
+                    FechaPorta();
                     return;
                 }
 
@@ -287,6 +289,7 @@ namespace SATLib
             iRetorno = EPSON_SAT_Imprimir_Cancelamento(Util._SatCfg.DiretorioBackupXmlCFe + "XmlDecodificado.xml", pQrCodeVenda, "0");
             if (iRetorno != 1)
             {
+                FechaPorta();
                 return;
             }
 
@@ -427,8 +430,8 @@ namespace SATLib
                 lcTemp2 = lcTemp2 + item.prod.vProd;
                 // Item lines are right-aligned to 64 condensed columns. If lcTemp is 40 characters
                 // and vProd is "12.50", there are 64 − 45 = 19 spaces between them. A line that
-                // doesn't fit gives a negative count and throws.
-                this.ComandoTX(this.condensa(lcTemp + new string(' ', 64 - (lcTemp.Length + lcTemp2.Length)) + lcTemp2 + "\r\n"));
+                // doesn't fit is joined unpadded.
+                this.ComandoTX(this.condensa(lcTemp + new string(' ', Math.Max(0, 64 - (lcTemp.Length + lcTemp2.Length))) + lcTemp2 + "\r\n"));
                 if ((!string.IsNullOrEmpty(item.prod.vDesc)) && (Convert.ToDecimal(item.prod.vDesc) > 0))
                 {
                     // The + 1 reserves the column taken by the "-" sign, so the value still ends
@@ -517,9 +520,13 @@ namespace SATLib
             }
             this.ComandoTX("Observações do contribuinte\r\n");
             this.ComandoTX(pCFe.infCFe.infAdic.infCpl + "\r\n");
-            // The + 3 reserves room for "R$ " in front of the value.
-            this.ComandoTX(this.condensa("Valor aproximado dos tributos deste cupom" + new string(' ', 64 - (("Valor aproximado dos tributos deste cupom".Length + pCFe.infCFe.total.vCFeLei12741.Length) + 3)) + "R$ " + pCFe.infCFe.total.vCFeLei12741 + "\r\n"));
-            this.ComandoTX(this.sublinha(this.condensa("(Conforme Lei Fed. 12.741/2012)" + new string(' ', 36))) + "\r\n");
+            // Printed only when the sale carries the approximate tax value.
+            if (!String.IsNullOrEmpty(pCFe.infCFe.total.vCFeLei12741))
+            {
+                // The + 3 reserves room for "R$ " in front of the value.
+                this.ComandoTX(this.condensa("Valor aproximado dos tributos deste cupom" + new string(' ', 64 - (("Valor aproximado dos tributos deste cupom".Length + pCFe.infCFe.total.vCFeLei12741.Length) + 3)) + "R$ " + pCFe.infCFe.total.vCFeLei12741 + "\r\n"));
+                this.ComandoTX(this.sublinha(this.condensa("(Conforme Lei Fed. 12.741/2012)" + new string(' ', 36))) + "\r\n");
+            }
         }
 
         public void montaCorpoCanc(CFeCanc pCFeCanc, string pQrCodeVenda)
@@ -604,6 +611,7 @@ namespace SATLib
                 iret = ImprimeTextoTag(pTexto);
                 if (iret != 1)
                 {
+                    FechaPorta();
                     return;
                 }
 
@@ -655,6 +663,7 @@ namespace SATLib
                     if (iret != 1)
                     {
                         Log("traduzTxtImpressao: erro ao imprimir linha \"" + xposlin[i].ToString() + "\"");
+                        FechaPorta();
                         return;
                     }
                 }

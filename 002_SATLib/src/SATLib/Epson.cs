@@ -68,9 +68,8 @@ namespace SATLib
                 iCompl = NumColunasCondensado;
             }
 
-            // If the visible text is longer than the line, iCompl goes negative and new string('
-            // ', n) throws ArgumentOutOfRangeException.
-            iCompl = iCompl - iTamTxt;
+            // Visible text longer than the line gets no padding.
+            iCompl = Math.Max(0, iCompl - iTamTxt);
             // The odd leftover column goes to the right: 11 visible chars on 50 columns gives 39,
             // so 19 spaces left and 20 right.
             iCompl2 = iCompl % 2;
@@ -195,10 +194,13 @@ namespace SATLib
                 // from pCFe, which this method never reads.
                 iRetorno = EPSON_SAT_Imprimir(Util._SatCfg.DiretorioBackupXmlCFe + "XmlDecodificado.xml", "C");
                 
-                // On a failed print the port is left open and no exception is raised; the caller
-                // sees the outcome only through iRetorno.
+                // A failed print closes the port and raises no exception; the caller sees the
+                // outcome only through iRetorno.
                 if (iRetorno != 1)
+                {
+                    EPSON_FechaPorta();
                     return;
+                }
 
 
                 this.Log("FechaPorta()");
@@ -240,7 +242,10 @@ namespace SATLib
                 this.Log("EPSON_SAT_Imprimir(\"" + pPath + "\", \"C\")");
                 iRetorno = EPSON_SAT_Imprimir(pPath, "C");
                 if (iRetorno != 1)
+                {
+                    EPSON_FechaPorta();
                     return;
+                }
 
 
                 this.Log("FechaPorta()");
@@ -287,10 +292,12 @@ namespace SATLib
             // file must already hold the decoded sale before this call; the receipt object passed
             // in is not read.
             iRetorno = EPSON_SAT_Imprimir_Cancelamento(Util._SatCfg.DiretorioBackupXmlCFe + "XmlDecodificado.xml", pQrCodeVenda, "0");
-            // A non-1 result returns with the port still open; the next print closes it first,
-            // since every print routine calls FechaPorta before IniciaPorta.
+            // A non-1 result closes the port and returns.
             if (iRetorno != 1)
+            {
+                EPSON_FechaPorta();
                 return;
+            }
 
             Log("FechaPorta()");
 
@@ -446,9 +453,9 @@ namespace SATLib
                 string vVal = "";
 
                 vVal = vVal + det.prod.vProd;
-                // The value is right-aligned on 64 columns; if item plus value exceed 64, the
-                // count goes negative and new string throws.
-                this.ComandoTX(condensa(item + new string((char)' ', (64 - (item.Length + vVal.Length))) + vVal + "\r\n"));
+                // The value is right-aligned on 64 columns; if item plus value exceed 64, they are
+                // joined unpadded.
+                this.ComandoTX(condensa(item + new string((char)' ', Math.Max(0, 64 - (item.Length + vVal.Length))) + vVal + "\r\n"));
                 if (!String.IsNullOrEmpty(det.prod.vDesc))
                     if (Convert.ToDecimal(det.prod.vDesc) > 0)
                         this.ComandoTX(this.condensa(String.Concat("desconto sobre item", new string((char)' ', (63 - ("desconto sobre item".Length + det.prod.vDesc.Length))), '-', det.prod.vDesc, "\r\n")));
@@ -542,9 +549,13 @@ namespace SATLib
             }
             this.ComandoTX("Observações do contribuinte\r\n");
             this.ComandoTX(pCFe.infCFe.infAdic.infCpl + "\r\n");
-            // 61 plus "R$ " (3 characters) fills 64 columns.
-            this.ComandoTX(this.condensa(String.Concat("Valor aproximado dos tributos deste cupom" + new string((char)' ', 61 - ("Valor aproximado dos tributos deste cupom".Length + pCFe.infCFe.total.vCFeLei12741.Length)), "R$ ", pCFe.infCFe.total.vCFeLei12741, "\r\n")));
-            this.ComandoTX(this.sublinha(this.condensa("(Conforme Lei Fed. 12.741/2012)" + new string((char)' ', 36))) + "\r\n");
+            // Printed only when the sale carries the approximate tax value.
+            if (!String.IsNullOrEmpty(pCFe.infCFe.total.vCFeLei12741))
+            {
+                // 61 plus "R$ " (3 characters) fills 64 columns.
+                this.ComandoTX(this.condensa(String.Concat("Valor aproximado dos tributos deste cupom" + new string((char)' ', 61 - ("Valor aproximado dos tributos deste cupom".Length + pCFe.infCFe.total.vCFeLei12741.Length)), "R$ ", pCFe.infCFe.total.vCFeLei12741, "\r\n")));
+                this.ComandoTX(this.sublinha(this.condensa("(Conforme Lei Fed. 12.741/2012)" + new string((char)' ', 36))) + "\r\n");
+            }
         }
 
         public void montaCorpoCanc(CFeCanc pCFeCanc, string pQrCodeVenda)
@@ -620,9 +631,10 @@ namespace SATLib
                     Log("traduzTxtImpressao IniciaPorta != 1");
                 }
 
-                // A failed print returns without closing the port.
+                // A failed print closes the port and returns.
                 if (EPSON_ImprimeTextoTag(pTexto) != 1)
                 {
+                    EPSON_FechaPorta();
                     return;
                 }
 
@@ -673,6 +685,7 @@ namespace SATLib
                     if (iRetorno != 1)
                     {
                         Log("traduzTxtImpressao: erro ao imprimir linha \"" + linhas[i].ToString() + "\"");
+                        EPSON_FechaPorta();
                         return;
                     }
 
@@ -688,6 +701,7 @@ namespace SATLib
             }
             catch (Exception ex)
             {
+                EPSON_FechaPorta();
                 Log("traduzTxtImpressao -> Erro: " + ex.Message.ToString());
                 throw ex;
             }

@@ -51,10 +51,16 @@ namespace SATLib
             // commands and is closed explicitly at the end.
             Esc.AutoPortControl = false;
             Esc.PortOpen();
-            Esc.PrintLine(pTexto);
-            // GS V 66 n feeds n units and then cuts, so the text clears the cutter before the cut.
-            Esc.SendCommand(new int[] { 0x1D, 0x56, 66, 5 });
-            Esc.PortClose();
+            try
+            {
+                Esc.PrintLine(pTexto);
+                // GS V 66 n feeds n units and then cuts, so the text clears the cutter before the cut.
+                Esc.SendCommand(new int[] { 0x1D, 0x56, 66, 5 });
+            }
+            finally
+            {
+                Esc.PortClose();
+            }
         }
         /// <summary>
         /// Prints a text file line by line and then cuts the paper. The file is read completely
@@ -88,7 +94,9 @@ namespace SATLib
             }
             catch (Exception e)
             {
-                // Logs the error and rethrows it, so the caller still sees the failure.
+                // Closes the port, logs the error and rethrows it, so the caller still sees the
+                // failure.
+                Esc.PortClose();
                 Log("traduzTxtImpressao -> Erro: " + e.Message.ToString());
                 throw e;
             }
@@ -103,6 +111,7 @@ namespace SATLib
         public void imprimeCFe(CFe pCFe)
         {
             string sTag = "";
+            var culturaChamador = System.Threading.Thread.CurrentThread.CurrentCulture;
 
             try
             {
@@ -153,7 +162,7 @@ namespace SATLib
                 Log("Inicio do corpo do CFe");
                 // Convert.ToDecimal and "{0:n}" below parse and format using the thread culture.
                 // The en-US culture makes values like "5.00" parse with a dot as the decimal
-                // separator. This setting stays on the calling thread after the method returns.
+                // separator. The caller's culture is restored when the receipt is done.
                 System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US", false);
 
                 Esc.SendCommand(new int[] { 27, 97, 1 });
@@ -249,7 +258,7 @@ namespace SATLib
                         if (Convert.ToDecimal(pCFe.infCFe.total.DescAcrEntr.vDescSubtot) > 0)
                         {
                             Log("Desconto sobre subtotal");
-                            Esc.PrintLine("Desconto sobre subtotal" + new string(' ', NumColunasCondensado - ("Desconto sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length)) + "-" + pCFe.infCFe.total.DescAcrEntr.vDescSubtot);
+                            Esc.PrintLine("Desconto sobre subtotal" + new string(' ', NumColunasCondensado - 1 - ("Desconto sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length)) + "-" + pCFe.infCFe.total.DescAcrEntr.vDescSubtot);
                         }
                     if (!String.IsNullOrEmpty(pCFe.infCFe.total.DescAcrEntr.vAcresSubtot))
                         if (Convert.ToDecimal(pCFe.infCFe.total.DescAcrEntr.vAcresSubtot) > 0)
@@ -362,7 +371,12 @@ namespace SATLib
 
             catch (Exception ex)
             {
+                Esc.PortClose();
                 throw ex;
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culturaChamador;
             }
         }
 
@@ -375,6 +389,7 @@ namespace SATLib
         public void imprimeCFeCanc(CFeCanc pCFeCanc, string pQrCodeVenda)
         {
             string sTag = "";
+            var culturaChamador = System.Threading.Thread.CurrentThread.CurrentCulture;
             try
             {
 
@@ -413,8 +428,8 @@ namespace SATLib
                 // NumColunasNormal.
                 Esc.SendCommand(new int[] { 27, 97, 0 }); Esc.PrintLine("------------------------------------------------");
                 Log("Final do cabeçalho do CF-e canc");
-                // Unlike the sale receipt, this path switches the thread culture to pt-BR, and
-                // that setting also persists after the method returns.
+                // Unlike the sale receipt, this path switches the thread culture to pt-BR, until the
+                // receipt is done.
                 System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR", false);
 
                 Esc.SendCommand(new int[] { 27, 97, 1 });
@@ -496,7 +511,12 @@ namespace SATLib
 
             catch (Exception ex)
             {
+                Esc.PortClose();
                 throw ex;
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culturaChamador;
             }
         }
 

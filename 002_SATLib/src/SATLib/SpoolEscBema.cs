@@ -60,13 +60,11 @@ namespace SATLib
             DefineComandos();
         }
 
-        /// <summary>
-        /// Porta is not assigned by this constructor; set it before printing.
-        /// </summary>
         public SpoolEscBema(string pPorta, string pVelocidade, int pColunasNormal, int pColunasCondensado)
         {
             NumColunasNormal = pColunasNormal;
             NumColunasCondensado = pColunasCondensado;
+            Porta = pPorta;
 
             DefineComandos();
         }
@@ -94,8 +92,8 @@ namespace SATLib
         }
         /// <summary>
         /// All queued chunks are joined in the order they were added and sent as one job. The
-        /// buffer is cleared only after SendBytesToPrinter returns, so if it throws, the queued
-        /// bytes stay and lead the next job.
+        /// buffer is cleared after SendBytesToPrinter returns; a receipt that fails on the way
+        /// clears it in its catch, so nothing of it leads the next job.
         /// </summary>
         private void printBuffer()
         {
@@ -167,6 +165,7 @@ namespace SATLib
         public void imprimeCFe(CFe pCFe)
         {
             string sTexto = "";
+            var culturaChamador = System.Threading.Thread.CurrentThread.CurrentCulture;
 
             try
             {
@@ -216,8 +215,8 @@ namespace SATLib
                 Log("Final do cabeçalho do CF-e");
 
                 Log("Inicio do corpo do CFe");
-                // Sets the culture for the rest of this thread, not just this call. From here
-                // "{0:n}" uses a dot for decimals, e.g. -1.5 prints as "-1.50".
+                // Sets the culture until the receipt is done; the caller's is restored at the end.
+                // From here "{0:n}" uses a dot for decimals, e.g. -1.5 prints as "-1.50".
                 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US", false);
                 addBuffer(LigaCentralizado);
                 addBuffer(LigaNegrito);
@@ -353,7 +352,7 @@ namespace SATLib
                             if (Convert.ToDecimal(pCFe.infCFe.total.DescAcrEntr.vDescSubtot) > 0)
                             {
                                 Log("Desconto sobre subtotal");
-                                addBufferLine("Desconto sobre subtotal" + new String(' ', NumColunasCondensado - ("Desconto sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length)) + "-" + pCFe.infCFe.total.DescAcrEntr.vDescSubtot);
+                                addBufferLine("Desconto sobre subtotal" + new String(' ', NumColunasCondensado - 1 - ("Desconto sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length)) + "-" + pCFe.infCFe.total.DescAcrEntr.vDescSubtot);
                             }
                         }
                     }
@@ -495,7 +494,12 @@ namespace SATLib
             }
             catch (Exception e)
             {
+                buffer.Clear();
                 throw e;
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culturaChamador;
             }
         }
 
@@ -503,6 +507,7 @@ namespace SATLib
         public void imprimeCFeCanc(CFeCanc pCFeCanc, string pQrCodeVenda)
         {
             string sTexto = "";
+            var culturaChamador = System.Threading.Thread.CurrentThread.CurrentCulture;
             try
             {
                 addBuffer(InicializaImpressora);
@@ -549,8 +554,7 @@ namespace SATLib
 
                 Log("Final do cabeçalho do CF-e canc");
 
-                // The cancellation receipt switches the thread to pt-BR, which stays in effect for
-                // later prints on the same thread.
+                // The cancellation receipt switches the thread to pt-BR until it is done.
                 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR", false);
                 addBuffer(LigaCentralizado);
                 addBuffer(LigaNegrito);
@@ -646,7 +650,12 @@ namespace SATLib
             }
             catch (Exception e)
             {
+                buffer.Clear();
                 throw e;
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culturaChamador;
             }
         }
 
@@ -685,12 +694,12 @@ namespace SATLib
 
 
         /// <summary>
-        /// UTF-8 while code page PC860 is selected, so an accented letter is sent as two bytes.
+        /// Code page 860, the one CharPagePC860 selects, so an accented letter is one byte.
         /// </summary>
         private byte[] StrToByte(string pString)
         {
             byte[] retorno;
-            retorno = System.Text.Encoding.GetEncoding("utf-8").GetBytes(pString);
+            retorno = System.Text.Encoding.GetEncoding(860).GetBytes(pString);
             return retorno;
         }
 
@@ -734,7 +743,7 @@ namespace SATLib
             addBuffer(new byte[] { 0X1D, //GS
                 0x6b, // k
                 0x49, //Seleção  kl I
-                24 // 24 bytes de código de barras
+                (byte)sParte1.Length // bytes de código de barras
             });
             addBuffer(StrToByte(sParte1));
 
@@ -758,7 +767,7 @@ namespace SATLib
             addBuffer(new byte[] { 0X1D, //GS
                 0x6b, // k
                 0x49, //Seleção  kl I
-                24 // 24 bytes de código de barras
+                (byte)sParte2.Length // bytes de código de barras
             });
             addBuffer(StrToByte(sParte2));
 

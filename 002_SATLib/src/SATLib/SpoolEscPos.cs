@@ -90,8 +90,8 @@ namespace SATLib
             byte[] bufferByte = encASCII.GetBytes(buffer);
 
             RawPrinterHelper.SendBytesToPrinter(this.Porta, bufferByte);
-            // The buffer is cleared only after a successful send. If encoding or sending throws,
-            // the old content stays and is prepended to the next print job.
+            // The buffer is cleared after the send; a receipt that fails on the way clears it in
+            // its catch, so nothing of it is prepended to the next print job.
             buffer = "";
         }
 
@@ -156,6 +156,7 @@ namespace SATLib
         public void imprimeCFe(CFe pCFe)
         {
             string tmp = "";
+            var culturaChamador = System.Threading.Thread.CurrentThread.CurrentCulture;
 
             try
             {
@@ -218,8 +219,7 @@ namespace SATLib
                 Log("Inicio do corpo do CFe");
 
                 // The en-US culture makes the "{0:n}" total below use a dot as the decimal
-                // separator. This changes the culture of the calling thread for good, not just for
-                // this method.
+                // separator. The caller's culture is restored when the receipt is done.
                 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US", false);
 
                 this.addBuffer(new int[] { 27, 97, 1 }); //alinha centro
@@ -385,7 +385,7 @@ namespace SATLib
                         if (Convert.ToDecimal(pCFe.infCFe.total.DescAcrEntr.vDescSubtot) > 0)
                         {
                             Log("Desconto sobre subtotal");
-                            this.addBufferLine("Desconto sobre subtotal" + new string(' ', NumColunasCondensado - (("Desconto sobre subtotal").Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length)) + "-" + pCFe.infCFe.total.DescAcrEntr.vDescSubtot);
+                            this.addBufferLine("Desconto sobre subtotal" + new string(' ', NumColunasCondensado - 1 - (("Desconto sobre subtotal").Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length)) + "-" + pCFe.infCFe.total.DescAcrEntr.vDescSubtot);
                         }
                     }
                     if (!string.IsNullOrEmpty(pCFe.infCFe.total.DescAcrEntr.vAcresSubtot))
@@ -533,7 +533,12 @@ namespace SATLib
             }
             catch (Exception e)
             {
+                buffer = "";
                 throw e;
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culturaChamador;
             }
         }
 
@@ -544,6 +549,7 @@ namespace SATLib
         public void imprimeCFeCanc(CFeCanc pCFeCanc, string pQrCodeVenda)
         {
             string tmp = "";
+            var culturaChamador = System.Threading.Thread.CurrentThread.CurrentCulture;
 
             try
             {
@@ -690,7 +696,12 @@ namespace SATLib
             }
             catch (Exception e)
             {
+                buffer = "";
                 throw e;
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culturaChamador;
             }
         }
 
