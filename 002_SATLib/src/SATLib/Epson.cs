@@ -455,26 +455,26 @@ namespace SATLib
                 vVal = vVal + det.prod.vProd;
                 // The value is right-aligned on 64 columns; if item plus value exceed 64, they are
                 // joined unpadded.
-                this.ComandoTX(condensa(item + new string((char)' ', Math.Max(0, 64 - (item.Length + vVal.Length))) + vVal + "\r\n"));
+                this.ComandoTX(condensa(item + new string(' ', Math.Max(0, 64 - (item.Length + vVal.Length))) + vVal + "\r\n"));
                 if (!String.IsNullOrEmpty(det.prod.vDesc))
                     if (Convert.ToDecimal(det.prod.vDesc) > 0)
-                        this.ComandoTX(this.condensa(String.Concat("desconto sobre item", new string((char)' ', (63 - ("desconto sobre item".Length + det.prod.vDesc.Length))), '-', det.prod.vDesc, "\r\n")));
+                        this.ComandoTX(this.condensa(String.Concat("desconto sobre item", new string(' ', (63 - ("desconto sobre item".Length + det.prod.vDesc.Length))), '-', det.prod.vDesc, "\r\n")));
 
                 if (!String.IsNullOrEmpty(det.prod.vOutro))
                     if (Convert.ToDecimal(det.prod.vOutro) > 0)
-                        this.ComandoTX(this.condensa(String.Concat("acrescimo sobre item", new string((char)' ', (63 - ("acrescimo sobre item".Length + det.prod.vOutro.Length))), '+', det.prod.vOutro, "\r\n")));
+                        this.ComandoTX(this.condensa(String.Concat("acrescimo sobre item", new string(' ', (63 - ("acrescimo sobre item".Length + det.prod.vOutro.Length))), '+', det.prod.vOutro, "\r\n")));
 
                 if (!String.IsNullOrEmpty(det.prod.vRatDesc))
                     if (Convert.ToDecimal(det.prod.vRatDesc) > 0)
-                        this.ComandoTX(this.condensa(String.Concat("rateio de desconto sobre subtotal", new string((char)' ', (63 - ("rateio de desconto sobre subtotal".Length + det.prod.vRatDesc.Length))), '-', det.prod.vRatDesc, "\r\n")));
+                        this.ComandoTX(this.condensa(String.Concat("rateio de desconto sobre subtotal", new string(' ', (63 - ("rateio de desconto sobre subtotal".Length + det.prod.vRatDesc.Length))), '-', det.prod.vRatDesc, "\r\n")));
 
                 if (!String.IsNullOrEmpty(det.prod.vRatAcr))
                     if (Convert.ToDecimal(det.prod.vRatAcr) > 0)
-                        this.ComandoTX(this.condensa(String.Concat("rateio de acrescimo sobre subtotal", new string((char)' ', (63 - ("rateio de acrescimo sobre subtotal".Length + det.prod.vRatAcr.Length))), '+', det.prod.vRatAcr, "\r\n")));
+                        this.ComandoTX(this.condensa(String.Concat("rateio de acrescimo sobre subtotal", new string(' ', (63 - ("rateio de acrescimo sobre subtotal".Length + det.prod.vRatAcr.Length))), '+', det.prod.vRatAcr, "\r\n")));
             }
             montaLinhaDivisora();
 
-            this.ComandoTX(this.condensa(String.Concat("Total bruto de itens", new string((char)' ', (64 - ("Total bruto de itens".Length + pCFe.infCFe.total.ICMSTot.vProd.Length))), pCFe.infCFe.total.ICMSTot.vProd, "\r\n")));
+            this.ComandoTX(this.condensa(String.Concat("Total bruto de itens", new string(' ', (64 - ("Total bruto de itens".Length + pCFe.infCFe.total.ICMSTot.vProd.Length))), pCFe.infCFe.total.ICMSTot.vProd, "\r\n")));
             decimal vDesc = 0;
             decimal vAcess = 0;
             decimal vDiv = 0;
@@ -494,28 +494,28 @@ namespace SATLib
             // With the en-US culture set above, "{0:n}" gives two decimals with comma thousands,
             // e.g. -1234.5 as -1,234.50.
             if (vDiv != 0)
-                this.ComandoTX(this.condensa(String.Concat("Total de descontos/acrescimos sobre item", new string((char)' ', (64 - ("Total de descontos/acrescimos sobre item".Length + String.Format("{0:n}", vDiv).Length))), String.Format("{0:n}", vDiv), "\r\n")));
+                this.ComandoTX(this.condensa(String.Concat("Total de descontos/acrescimos sobre item", new string(' ', (64 - ("Total de descontos/acrescimos sobre item".Length + String.Format("{0:n}", vDiv).Length))), String.Format("{0:n}", vDiv), "\r\n")));
 
             if (pCFe.infCFe.total.DescAcrEntr != null)
             {
                 if (!String.IsNullOrEmpty(pCFe.infCFe.total.DescAcrEntr.vDescSubtot))
                     if (Convert.ToDecimal(pCFe.infCFe.total.DescAcrEntr.vDescSubtot) > 0)
-                        this.ComandoTX(this.condensa(String.Concat("Desconto sobre subtotal", new string((char)' ', (63 - ("Desconto sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length))), '-', pCFe.infCFe.total.DescAcrEntr.vDescSubtot, "\r\n")));
+                        this.ComandoTX(this.condensa(String.Concat("Desconto sobre subtotal", new string(' ', (63 - ("Desconto sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vDescSubtot.Length))), '-', pCFe.infCFe.total.DescAcrEntr.vDescSubtot, "\r\n")));
                 if (!String.IsNullOrEmpty(pCFe.infCFe.total.DescAcrEntr.vAcresSubtot))
                     if (Convert.ToDecimal(pCFe.infCFe.total.DescAcrEntr.vAcresSubtot) > 0)
-                        this.ComandoTX(this.condensa(String.Concat("Acrescimo sobre subtotal", new string((char)' ', (63 - ("Acrescimo sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vAcresSubtot.Length))), '+', pCFe.infCFe.total.DescAcrEntr.vAcresSubtot, "\r\n")));
+                        this.ComandoTX(this.condensa(String.Concat("Acrescimo sobre subtotal", new string(' ', (63 - ("Acrescimo sobre subtotal".Length + pCFe.infCFe.total.DescAcrEntr.vAcresSubtot.Length))), '+', pCFe.infCFe.total.DescAcrEntr.vAcresSubtot, "\r\n")));
                 
             }
 
-            this.ComandoTX(this.negrito(this.condensa(String.Concat("TOTAL R$" + new string((char)' ', 64 - ("TOTAL R$".Length + pCFe.infCFe.total.vCFe.Length)), pCFe.infCFe.total.vCFe, "\r\n"))));
+            this.ComandoTX(this.negrito(this.condensa(String.Concat("TOTAL R$" + new string(' ', 64 - ("TOTAL R$".Length + pCFe.infCFe.total.vCFe.Length)), pCFe.infCFe.total.vCFe, "\r\n"))));
             this.ComandoTX("\r\n");
 
             foreach (MP pagto in pCFe.infCFe.pgto.MP)
             {
-                this.ComandoTX(this.condensa(String.Concat(pagto.getNomeForma() + new string((char)' ', (64 - (pagto.getNomeForma().Length + pagto.vMP.Length))), pagto.vMP, "\r\n")));
+                this.ComandoTX(this.condensa(String.Concat(pagto.getNomeForma() + new string(' ', (64 - (pagto.getNomeForma().Length + pagto.vMP.Length))), pagto.vMP, "\r\n")));
             }
             // 55 columns plus the 9-character label fills the 64-column line.
-            this.ComandoTX(this.condensa(String.Concat("Troco R$ " + new string((char)' ', 55 - pCFe.infCFe.pgto.vTroco.Length), pCFe.infCFe.pgto.vTroco, "\r\n")));
+            this.ComandoTX(this.condensa(String.Concat("Troco R$ " + new string(' ', 55 - pCFe.infCFe.pgto.vTroco.Length), pCFe.infCFe.pgto.vTroco, "\r\n")));
 
             if (pCFe.infCFe.infAdic.obsFisco != null)
             {
@@ -553,8 +553,8 @@ namespace SATLib
             if (!String.IsNullOrEmpty(pCFe.infCFe.total.vCFeLei12741))
             {
                 // 61 plus "R$ " (3 characters) fills 64 columns.
-                this.ComandoTX(this.condensa(String.Concat("Valor aproximado dos tributos deste cupom" + new string((char)' ', 61 - ("Valor aproximado dos tributos deste cupom".Length + pCFe.infCFe.total.vCFeLei12741.Length)), "R$ ", pCFe.infCFe.total.vCFeLei12741, "\r\n")));
-                this.ComandoTX(this.sublinha(this.condensa("(Conforme Lei Fed. 12.741/2012)" + new string((char)' ', 36))) + "\r\n");
+                this.ComandoTX(this.condensa(String.Concat("Valor aproximado dos tributos deste cupom" + new string(' ', 61 - ("Valor aproximado dos tributos deste cupom".Length + pCFe.infCFe.total.vCFeLei12741.Length)), "R$ ", pCFe.infCFe.total.vCFeLei12741, "\r\n")));
+                this.ComandoTX(this.sublinha(this.condensa("(Conforme Lei Fed. 12.741/2012)" + new string(' ', 36))) + "\r\n");
             }
         }
 

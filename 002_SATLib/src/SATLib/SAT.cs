@@ -31,11 +31,10 @@ namespace SATLib
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             ns.Add("", "");
 
-            SATLib.CFe emp = pClasse;
             var textWriter = new StringWriter();
             XmlWriter xmlWriter = XmlWriter.Create(textWriter, settings);
 
-            serializer.Serialize(xmlWriter, emp, ns);
+            serializer.Serialize(xmlWriter, pClasse, ns);
 
             // The XmlWriter is never flushed or disposed before ToString, so the text read here
             // may not hold all the output.
@@ -55,11 +54,10 @@ namespace SATLib
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             ns.Add("", "");
 
-            SATLib.CFeCanc emp = pClasse;
             var textWriter = new StringWriter();
             XmlWriter xmlWriter = XmlWriter.Create(textWriter, settings);
 
-            serializer.Serialize(xmlWriter, emp, ns);
+            serializer.Serialize(xmlWriter, pClasse, ns);
 
             return Util.AjustaString(textWriter.ToString());
         }

@@ -64,10 +64,9 @@ namespace SATLib
             // An empty prefix mapped to an empty namespace stops the xsi and xsd declarations from
             // being written on the root.
             ns.Add("", "");
-            SatCfg exEntidade = (SatCfg)pClasse;
             StringWriter sw = new StringWriter();
             XmlWriter writer = XmlWriter.Create(sw, wSettings);
-            s.Serialize(writer, exEntidade, ns);
+            s.Serialize(writer, pClasse, ns);
             // The old file is deleted first because the writer below opens in append mode. Without
             // the delete, the new XML would be added after the old content.
             if (File.Exists(pPath))

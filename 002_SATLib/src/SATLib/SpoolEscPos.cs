@@ -816,7 +816,7 @@ namespace SATLib
                 int command_length = pQrCode.Length + 3;
                 byte byte1 = (byte) (command_length % 256);
                 byte byte2 = (byte) (command_length / 256);
-                byte[] preStore = new byte[] { 29, 40, 107, byte1, byte2, 49, 80, (byte) 48 };
+                byte[] preStore = new byte[] { 29, 40, 107, byte1, byte2, 49, 80, 48 };
                 // The header bytes go through ISO-8859-1 and back so that each byte maps
                 // one-to-one to a char. This keeps values up to 255 intact when printBuffer
                 // re-encodes the whole buffer with the same encoding.
@@ -828,7 +828,6 @@ namespace SATLib
                 // The payload length sent in the header is the char count. This only matches the
                 // byte count because ISO-8859-1 is single-byte per char.
                 byte[] storeQrCodes = encASCII.GetBytes(pQrCode);
-                pQrCode = encASCII.GetString(storeQrCodes);
 
                 this.addBuffer(storeQrCodes.Select(x => (int)x).ToArray());
                 // fn=81 prints the QR symbol stored above. It must come after the store command,
