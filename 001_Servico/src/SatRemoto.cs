@@ -25,8 +25,8 @@ public class SatRemoto : ISAT
         {
             using (Socket _clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
-                // Port 31001 is fixed, so the station must listen there.
-                _clientSocket.Connect(new IPEndPoint(IPAddress.Parse(_IpServidorSAT), 31001));
+                // The port is fixed: the station listens on PortaEstacao.
+                _clientSocket.Connect(new IPEndPoint(IPAddress.Parse(_IpServidorSAT), ServicoCFe.PortaEstacao));
                 // UTF-8 keeps the accented letters of sale and cancellation data; the reply is decoded
                 // the same way.
                 _clientSocket.Send(Encoding.UTF8.GetBytes(pComando));

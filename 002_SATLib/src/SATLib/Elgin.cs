@@ -578,9 +578,8 @@ namespace SATLib
 
         public void montaLinhaDivisora()
         {
-            // These literals are the same bytes as ligaSublinhado and desligaSublinhado. They
-            // underline 67 condensed spaces to form a rule.
-            this.ComandoTX("\u001B-\u0001" + this.condensa(new String(' ', 67)) + "\u001B-\0" + "\r\n");
+            // The rule is 67 condensed spaces, underlined.
+            this.ComandoTX(this.ligaSublinhado + this.condensa(new String(' ', 67)) + this.desligaSublinhado + "\r\n");
         }
 
         /// <summary>

@@ -605,9 +605,8 @@ namespace SATLib
 
         public void montaLinhaDivisora()
         {
-            // The raw sequences are the same as the underline on and off commands, surrounding 67
-            // condensed spaces.
-            this.ComandoTX("\x001B" + "-" + "\x0001" + this.condensa(new string(' ', 67)) + "\x001B" + "-" + "\0" + "\r\n");
+            // The rule is 67 condensed spaces, underlined.
+            this.ComandoTX(this.ligaSublinhado + this.condensa(new string(' ', 67)) + this.desligaSublinhado + "\r\n");
         }
 
         public void limpaRetorno()
