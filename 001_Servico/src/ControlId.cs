@@ -95,7 +95,7 @@ namespace Servico
             {
                 // The native call and the ANSI copy both run inside the scope. The copy is
                 // finished before Dispose lets another caller reach the device.
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     // PtrToStringAnsi makes a managed copy, so the returned string stays valid
                     // after the library reuses its buffer.
@@ -130,7 +130,7 @@ namespace Servico
             {
                 // The scope is disposed even when the native call throws, so a failed sale does
                 // not keep other callers waiting.
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(EnviarDadosVenda(numeroSessao, codigoDeAtivacao, dadosVenda));
                 }
@@ -150,7 +150,7 @@ namespace Servico
 
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(CancelarUltimaVenda(numeroSessao, codigoDeAtivacao, chave, dadosCancelamento));
                 }
@@ -170,7 +170,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ConsultarSAT(numeroSessao));
                 }
@@ -204,7 +204,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(AtivarSAT(numeroSessao, 1, codigoDeAtivacao, CNPJ, "35"));
                 }
@@ -234,7 +234,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ExtrairLogs(numeroSessao, codigoDeAtivacao));
                 }
@@ -253,7 +253,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(BloquearSAT(numeroSessao, codigoDeAtivacao));
                 }
@@ -268,7 +268,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(DesbloquearSAT(numeroSessao, codigoDeAtivacao));
                 }
@@ -292,7 +292,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ConsultarUltimaSessaoFiscal(numeroSessao, codigoDeAtivacao));
                 }

@@ -95,7 +95,7 @@ namespace Servico
             {
                 // The copy from native memory finishes before the scope is disposed, so no other
                 // caller touches the device mid-read.
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ConsultarStatusOperacional(numeroSessao, codigoDeAtivacao));
                 }
@@ -122,7 +122,7 @@ namespace Servico
             {
                 // The scope is released on both return and exception, so a failing call does not
                 // block later sales.
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(EnviarDadosVenda(numeroSessao, codigoDeAtivacao, dadosVenda));
                 }
@@ -142,7 +142,7 @@ namespace Servico
 
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(CancelarUltimaVenda(numeroSessao, codigoDeAtivacao, chave, dadosCancelamento));
                 }
@@ -161,7 +161,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ConsultarSAT(numeroSessao));
                 }
@@ -195,7 +195,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(AtivarSAT(numeroSessao, 1, codigoDeAtivacao, CNPJ, 35));
                 }
@@ -213,7 +213,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(AssociarAssinatura(numeroSessao, codigoDeAtivacao, CNPJvalue, assinaturaCNPJs));
                 }
@@ -236,7 +236,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ExtrairLogs(numeroSessao, codigoDeAtivacao));
                 }
@@ -255,7 +255,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(BloquearSAT(numeroSessao, codigoDeAtivacao));
                 }
@@ -270,7 +270,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(DesbloquearSAT(numeroSessao, codigoDeAtivacao));
                 }
@@ -295,7 +295,7 @@ namespace Servico
         {
             try
             {
-                using (SingleGlobalInstance silo = new SingleGlobalInstance(10000))
+                using (SingleGlobalInstance locker = new SingleGlobalInstance(10000))
                 {
                     return Marshal.PtrToStringAnsi(ConsultarUltimaSessaoFiscal(numeroSessao, codigoDeAtivacao));
                 }

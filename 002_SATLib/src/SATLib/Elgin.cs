@@ -367,12 +367,12 @@ namespace SATLib
             this.ComandoTX("\r\n");
             this.ComandoTX(this.negrito(this.condensa(Util.formataNumCFeEspacos(pCFe.infCFe.Id.Replace("CFe", "")))));
             this.imprimeCodBarrasChaveCFe(pCFe.infCFe.Id.Replace("CFe", ""));
-            string PrCode = "";
+            string qrCode = "";
             // QR content is key|datetime|vCFe|document|signature. CPF and CNPJ are concatenated;
             // when one is null, C# concatenation treats it as empty, so the field holds whichever
             // one is present.
-            PrCode = pCFe.infCFe.Id.Replace("CFe", "") + "|" + pCFe.infCFe.ide.dEmi + pCFe.infCFe.ide.hEmi + "|" + pCFe.infCFe.total.vCFe + "|" + pCFe.infCFe.dest.CPF + pCFe.infCFe.dest.CNPJ + "|" + pCFe.infCFe.ide.assinaturaQRCODE;
-            this.imprimeQrCodeCFe(PrCode);
+            qrCode = pCFe.infCFe.Id.Replace("CFe", "") + "|" + pCFe.infCFe.ide.dEmi + pCFe.infCFe.ide.hEmi + "|" + pCFe.infCFe.total.vCFe + "|" + pCFe.infCFe.dest.CPF + pCFe.infCFe.dest.CNPJ + "|" + pCFe.infCFe.ide.assinaturaQRCODE;
+            this.imprimeQrCodeCFe(qrCode);
             this.ComandoTX("\r\n");
             this.ComandoTX(this.desligaCentraliza);
         }
@@ -388,9 +388,9 @@ namespace SATLib
             this.ComandoTX("\r\n");
             this.ComandoTX(this.negrito(this.condensa(Util.formataNumCFeEspacos(pCFeCanc.infCFe.Id.Replace("CFe", "")))));
             this.imprimeCodBarrasChaveCFe(pCFeCanc.infCFe.Id.Replace("CFe", ""));
-            string PrCode = "";
-            PrCode = pCFeCanc.infCFe.Id.Replace("CFe", "") + "|" + pCFeCanc.infCFe.ide.dEmi + pCFeCanc.infCFe.ide.hEmi + "|" + pCFeCanc.infCFe.total.vCFe + "|" + pCFeCanc.infCFe.dest.CPF + pCFeCanc.infCFe.dest.CNPJ + "|" + pCFeCanc.infCFe.ide.assinaturaQRCODE;
-            this.imprimeQrCodeCFe(PrCode);
+            string qrCode = "";
+            qrCode = pCFeCanc.infCFe.Id.Replace("CFe", "") + "|" + pCFeCanc.infCFe.ide.dEmi + pCFeCanc.infCFe.ide.hEmi + "|" + pCFeCanc.infCFe.total.vCFe + "|" + pCFeCanc.infCFe.dest.CPF + pCFeCanc.infCFe.dest.CNPJ + "|" + pCFeCanc.infCFe.ide.assinaturaQRCODE;
+            this.imprimeQrCodeCFe(qrCode);
             this.ComandoTX("\r\n");
             this.ComandoTX(this.desligaCentraliza);
         }
@@ -489,9 +489,9 @@ namespace SATLib
 
             this.ComandoTX(this.negrito(this.condensa("TOTAL R$" + new string(' ', 64 - ("TOTAL R$".Length + pCFe.infCFe.total.vCFe.Length)) + pCFe.infCFe.total.vCFe + "\r\n")));
             this.ComandoTX("\r\n");
-            foreach (MP item2 in pCFe.infCFe.pgto.MP)
+            foreach (MP pagto in pCFe.infCFe.pgto.MP)
             {
-                this.ComandoTX(this.condensa(item2.getNomeForma() + new string(' ', 64 - (item2.getNomeForma().Length + item2.vMP.Length)) + item2.vMP + "\r\n"));
+                this.ComandoTX(this.condensa(pagto.getNomeForma() + new string(' ', 64 - (pagto.getNomeForma().Length + pagto.vMP.Length)) + pagto.vMP + "\r\n"));
             }
             // 9 is the length of "Troco R$ ", trailing space included.
             this.ComandoTX(this.condensa("Troco R$ " + new string(' ', 64 - (9 + pCFe.infCFe.pgto.vTroco.Length)) + pCFe.infCFe.pgto.vTroco + "\r\n"));
@@ -502,16 +502,16 @@ namespace SATLib
             {
                 int TempItem = 0;
                 this.ComandoTX("\r\nObservações do fisco\r\n");
-                foreach (obsFisco item3 in pCFe.infCFe.infAdic.obsFisco)
+                foreach (obsFisco obs in pCFe.infCFe.infAdic.obsFisco)
                 {
                     TempItem++;
                     if (TempItem == pCFe.infCFe.infAdic.obsFisco.Count)
                     {
-                        this.ComandoTX(this.sublinhaDivisao(item3.xTexto,false) + "\r\n");
+                        this.ComandoTX(this.sublinhaDivisao(obs.xTexto,false) + "\r\n");
                     }
                     else
                     {
-                        this.ComandoTX(item3.xTexto + "\r\n");
+                        this.ComandoTX(obs.xTexto + "\r\n");
                     }
                 }
             }
@@ -631,7 +631,7 @@ namespace SATLib
         public void imprimeTextoArquivo(string pPathArquivo)
         {
             string line = null;
-            ArrayList xposlin = new ArrayList();
+            ArrayList linhas = new ArrayList();
             try
             {
                 //le arquivo na memoria para ser impresso quando abrir a porta da impressora
@@ -639,7 +639,7 @@ namespace SATLib
                 {
                     while ((line = sr.ReadLine()) != null)
                     {
-                        xposlin.Add(line);
+                        linhas.Add(line);
                     };
                 }
                 Int32 iret = 0;
@@ -656,12 +656,12 @@ namespace SATLib
                     Log("traduzTxtImpressao IniciaPorta != 1");
                 }
 
-                for (int i = 0; i < xposlin.Count; i++)
+                for (int i = 0; i < linhas.Count; i++)
                 {
-                    iret = ImprimeTextoTag(xposlin[i].ToString());
+                    iret = ImprimeTextoTag(linhas[i].ToString());
                     if (iret != 1)
                     {
-                        Log("traduzTxtImpressao: erro ao imprimir linha \"" + xposlin[i].ToString() + "\"");
+                        Log("traduzTxtImpressao: erro ao imprimir linha \"" + linhas[i].ToString() + "\"");
                         FechaPorta();
                         return;
                     }

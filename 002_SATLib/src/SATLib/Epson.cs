@@ -387,11 +387,11 @@ namespace SATLib
             this.ComandoTX("\r\n");
             this.ComandoTX(this.negrito(this.condensa(Util.formataNumCFeEspacos(pCFe.infCFe.Id.Replace("CFe", "")))));
             this.imprimeCodBarrasChaveCFe(pCFe.infCFe.Id.Replace("CFe", ""));
-            string aux = "";
+            string qrCode = "";
             // The QR content is key|datetime|total|CPF or CNPJ|signature; an empty or null
             // document field leaves that field empty.
-            aux = pCFe.infCFe.Id.Replace("CFe", "") + "|" + pCFe.infCFe.ide.dEmi + pCFe.infCFe.ide.hEmi + "|" + pCFe.infCFe.total.vCFe + "|" + pCFe.infCFe.dest.CPF + pCFe.infCFe.dest.CNPJ + "|" + pCFe.infCFe.ide.assinaturaQRCODE;
-            this.imprimeQrCodeCFe(aux);
+            qrCode = pCFe.infCFe.Id.Replace("CFe", "") + "|" + pCFe.infCFe.ide.dEmi + pCFe.infCFe.ide.hEmi + "|" + pCFe.infCFe.total.vCFe + "|" + pCFe.infCFe.dest.CPF + pCFe.infCFe.dest.CNPJ + "|" + pCFe.infCFe.ide.assinaturaQRCODE;
+            this.imprimeQrCodeCFe(qrCode);
             this.ComandoTX("\r\n");
 
             this.ComandoTX(this.desligaCentraliza);
@@ -409,9 +409,9 @@ namespace SATLib
             this.ComandoTX("\r\n");
             this.ComandoTX(this.negrito(this.condensa(Util.formataNumCFeEspacos(pCFeCanc.infCFe.Id.Replace("CFe", "")))));
             this.imprimeCodBarrasChaveCFe(pCFeCanc.infCFe.Id.Replace("CFe", ""));
-            string aux = "";
-            aux = pCFeCanc.infCFe.Id.Replace("CFe", "") + "|" + pCFeCanc.infCFe.ide.dEmi + pCFeCanc.infCFe.ide.hEmi + "|" + pCFeCanc.infCFe.total.vCFe + "|" + pCFeCanc.infCFe.dest.CPF + pCFeCanc.infCFe.dest.CNPJ + "|" + pCFeCanc.infCFe.ide.assinaturaQRCODE;
-            this.imprimeQrCodeCFe(aux);
+            string qrCode = "";
+            qrCode = pCFeCanc.infCFe.Id.Replace("CFe", "") + "|" + pCFeCanc.infCFe.ide.dEmi + pCFeCanc.infCFe.ide.hEmi + "|" + pCFeCanc.infCFe.total.vCFe + "|" + pCFeCanc.infCFe.dest.CPF + pCFeCanc.infCFe.dest.CNPJ + "|" + pCFeCanc.infCFe.ide.assinaturaQRCODE;
+            this.imprimeQrCodeCFe(qrCode);
             this.ComandoTX("\r\n");
 
             this.ComandoTX(this.desligaCentraliza);
@@ -583,20 +583,20 @@ namespace SATLib
             this.ComandoTX("\r\n");
             // This object is only a holder for the sale key and date taken from the QR code; it is
             // never printed as a whole.
-            CFe pCFe = new CFe();
+            CFe lCFe = new CFe();
             // pQrCodeVenda must hold at least two '|' fields, the second starting with 14 digits
             // of date and time, or indexing, Substring or ParseExact throws.
             string[] valoresQrCodeChaveConsulta = pQrCodeVenda.Split('|');
-            pCFe.infCFe.Id = "CFe" + valoresQrCodeChaveConsulta[0];
-            pCFe.infCFe.ide.dEmi = valoresQrCodeChaveConsulta[1].Substring(0, 8);
-            pCFe.infCFe.ide.hEmi = valoresQrCodeChaveConsulta[1].Substring(8, 6);
-            DateTime data = DateTime.ParseExact(pCFe.infCFe.ide.dEmi + pCFe.infCFe.ide.hEmi, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+            lCFe.infCFe.Id = "CFe" + valoresQrCodeChaveConsulta[0];
+            lCFe.infCFe.ide.dEmi = valoresQrCodeChaveConsulta[1].Substring(0, 8);
+            lCFe.infCFe.ide.hEmi = valoresQrCodeChaveConsulta[1].Substring(8, 6);
+            DateTime data = DateTime.ParseExact(lCFe.infCFe.ide.dEmi + lCFe.infCFe.ide.hEmi, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
             iRetorno = this.ComandoTX(this.ligaCentraliza);
             this.ComandoTX("SAT No. " + this.negrito(pCFeCanc.infCFe.ide.nserieSAT) + "\r\n");
             this.ComandoTX(data.ToString("dd/MM/yyyy - HH:mm:ss") + "\r\n");
             this.ComandoTX("\r\n");
-            this.ComandoTX(this.negrito(this.condensa(Util.formataNumCFeEspacos(pCFe.infCFe.Id.Replace("CFe", "")))));
-            this.imprimeCodBarrasChaveCFe(pCFe.infCFe.Id.Replace("CFe", ""));
+            this.ComandoTX(this.negrito(this.condensa(Util.formataNumCFeEspacos(lCFe.infCFe.Id.Replace("CFe", "")))));
+            this.imprimeCodBarrasChaveCFe(lCFe.infCFe.Id.Replace("CFe", ""));
             this.imprimeQrCodeCFe(pQrCodeVenda);
 
             this.montaLinhaDivisora();

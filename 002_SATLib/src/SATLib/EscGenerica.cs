@@ -192,19 +192,19 @@ namespace SATLib
                 Esc.SendCommand(new int[] { 27, 33, 0 });
                 Esc.PrintLine(Linha());
                 Log("Itens do CF-e");
-                foreach (det tem in pCFe.infCFe.det)
+                foreach (det item in pCFe.infCFe.det)
                 {
                     sTag = "";
-                    sTag = sTag + tem.nItem + " ";
-                    sTag = sTag + tem.prod.cProd + " ";
-                    sTag = sTag + tem.prod.xProd + " ";
-                    sTag = sTag + tem.prod.qCom + " ";
-                    sTag = sTag + tem.prod.uCom + " X ";
-                    sTag = sTag + tem.prod.vUnCom;
-                    sTag = sTag + "(" + tem.imposto.vItem12741 + ")";
+                    sTag = sTag + item.nItem + " ";
+                    sTag = sTag + item.prod.cProd + " ";
+                    sTag = sTag + item.prod.xProd + " ";
+                    sTag = sTag + item.prod.qCom + " ";
+                    sTag = sTag + item.prod.uCom + " X ";
+                    sTag = sTag + item.prod.vUnCom;
+                    sTag = sTag + "(" + item.imposto.vItem12741 + ")";
 
                     string sTagValor = "";
-                    sTagValor = sTagValor + tem.prod.vProd;
+                    sTagValor = sTagValor + item.prod.vProd;
                     Esc.SendCommand(new int[] { 27, 33, 1 });
                     // If the description and the value do not fit on one line, they are printed
                     // joined without padding, because a negative pad count would throw.
@@ -215,19 +215,19 @@ namespace SATLib
                     else
                         Esc.PrintLine(sTag + sTagValor);
 
-                    if (!String.IsNullOrEmpty(tem.prod.vDesc))
-                        if (Convert.ToDecimal(tem.prod.vDesc) > 0)
-                            Esc.PrintLine("desconto sobre item" + new string(' ', NumColunasCondensado - 1 - ("desconto sobre item".Length + tem.prod.vDesc.Length)) + "-" + tem.prod.vDesc);
-                    if (!String.IsNullOrEmpty(tem.prod.vOutro))
-                        if (Convert.ToDecimal(tem.prod.vOutro) > 0)
-                            Esc.PrintLine("acrescimo sobre item" + new string(' ', NumColunasCondensado - 1 - ("acrescimo sobre item".Length + tem.prod.vOutro.Length)) + "+" + tem.prod.vOutro);
+                    if (!String.IsNullOrEmpty(item.prod.vDesc))
+                        if (Convert.ToDecimal(item.prod.vDesc) > 0)
+                            Esc.PrintLine("desconto sobre item" + new string(' ', NumColunasCondensado - 1 - ("desconto sobre item".Length + item.prod.vDesc.Length)) + "-" + item.prod.vDesc);
+                    if (!String.IsNullOrEmpty(item.prod.vOutro))
+                        if (Convert.ToDecimal(item.prod.vOutro) > 0)
+                            Esc.PrintLine("acrescimo sobre item" + new string(' ', NumColunasCondensado - 1 - ("acrescimo sobre item".Length + item.prod.vOutro.Length)) + "+" + item.prod.vOutro);
 
-                    if (!String.IsNullOrEmpty(tem.prod.vRatDesc))
-                        if (Convert.ToDecimal(tem.prod.vRatDesc) > 0)
-                            Esc.PrintLine("rateio de desconto sobre subtotal" + new string(' ', NumColunasCondensado - 1 - ("rateio de desconto sobre subtotal".Length + tem.prod.vRatDesc.Length)) + "-" + tem.prod.vRatDesc);
-                    if (!String.IsNullOrEmpty(tem.prod.vRatAcr))
-                        if (Convert.ToDecimal(tem.prod.vRatAcr) > 0)
-                            Esc.PrintLine("rateio de acrescimo sobre subtotal" + new string(' ', NumColunasCondensado - 1 - ("rateio de acrescimo sobre subtotal".Length + tem.prod.vRatAcr.Length)) + "+" + tem.prod.vRatAcr);
+                    if (!String.IsNullOrEmpty(item.prod.vRatDesc))
+                        if (Convert.ToDecimal(item.prod.vRatDesc) > 0)
+                            Esc.PrintLine("rateio de desconto sobre subtotal" + new string(' ', NumColunasCondensado - 1 - ("rateio de desconto sobre subtotal".Length + item.prod.vRatDesc.Length)) + "-" + item.prod.vRatDesc);
+                    if (!String.IsNullOrEmpty(item.prod.vRatAcr))
+                        if (Convert.ToDecimal(item.prod.vRatAcr) > 0)
+                            Esc.PrintLine("rateio de acrescimo sobre subtotal" + new string(' ', NumColunasCondensado - 1 - ("rateio de acrescimo sobre subtotal".Length + item.prod.vRatAcr.Length)) + "+" + item.prod.vRatAcr);
                     Esc.SendCommand(new int[] { 27, 33, 0 });
                 }
                 Esc.PrintLine(Linha());
@@ -456,14 +456,14 @@ namespace SATLib
 
                 // This CFe object is only a holder for the key and the date and time parsed from
                 // the sale's QR payload.
-                CFe __cFe = new CFe();
+                CFe lCFe = new CFe();
                 string[] vSplit = pQrCodeVenda.Split(new char[] { '|' });
 
-                __cFe.infCFe.Id = "CFe" + vSplit[0];
-                __cFe.infCFe.ide.dEmi = vSplit[1].Substring(0, 8);
-                __cFe.infCFe.ide.hEmi = vSplit[1].Substring(8, 6);
+                lCFe.infCFe.Id = "CFe" + vSplit[0];
+                lCFe.infCFe.ide.dEmi = vSplit[1].Substring(0, 8);
+                lCFe.infCFe.ide.hEmi = vSplit[1].Substring(8, 6);
                 //data emissao com segundos
-                DateTime datahora = DateTime.ParseExact(__cFe.infCFe.ide.dEmi + __cFe.infCFe.ide.hEmi, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                DateTime datahora = DateTime.ParseExact(lCFe.infCFe.ide.dEmi + lCFe.infCFe.ide.hEmi, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
 
                 Esc.SendCommand(new int[] { 27, 97, 1 });
                 Esc.SendCommand(new int[] { 27, 69, 1 }); Esc.PrintLine("SAT No. " + pCFeCanc.infCFe.ide.nserieSAT);
@@ -472,9 +472,9 @@ namespace SATLib
                 Esc.PrintLine("");
                 Esc.SendCommand(new int[] { 27, 69, 1 });
                 Esc.SendCommand(new int[] { 27, 33, 1 });
-                Esc.PrintLine(Util.formataNumCFeEspacos(__cFe.infCFe.Id.Replace("CFe", "")));
+                Esc.PrintLine(Util.formataNumCFeEspacos(lCFe.infCFe.Id.Replace("CFe", "")));
                 Esc.SendCommand(new int[] { 27, 33, 0 });
-                Esc.PrintBarCode128C((__cFe.infCFe.Id.Replace("CFe", "")));
+                Esc.PrintBarCode128C((lCFe.infCFe.Id.Replace("CFe", "")));
                 // The original sale QR payload is reprinted unchanged, at a different size
                 // argument from the cancellation QR code below.
                 Esc.PrintQrCode(pQrCodeVenda, 1);

@@ -587,15 +587,15 @@ namespace SATLib
                 addBuffer(DesligaCentralizado);
                 addBuffer(NovaLinha);
 
-                CFe pCFe = new CFe();
+                CFe lCFe = new CFe();
                 // The sale's QR text must hold at least the key in field 0 and the 14-digit
                 // timestamp in field 1; only these are used to rebuild the sale section.
                 string[] arrQrCodeVenda = pQrCodeVenda.Split('|');
-                pCFe.infCFe.Id = "CFe" + arrQrCodeVenda[0];
-                pCFe.infCFe.ide.dEmi = arrQrCodeVenda[1].Substring(0, 8);
-                pCFe.infCFe.ide.hEmi = arrQrCodeVenda[1].Substring(8, 6);
+                lCFe.infCFe.Id = "CFe" + arrQrCodeVenda[0];
+                lCFe.infCFe.ide.dEmi = arrQrCodeVenda[1].Substring(0, 8);
+                lCFe.infCFe.ide.hEmi = arrQrCodeVenda[1].Substring(8, 6);
 
-                DateTime dDataHora = DateTime.ParseExact(pCFe.infCFe.ide.dEmi + pCFe.infCFe.ide.hEmi, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                DateTime dDataHora = DateTime.ParseExact(lCFe.infCFe.ide.dEmi + lCFe.infCFe.ide.hEmi, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
 
                 addBuffer(LigaCentralizado);
                 addBuffer(LigaNegrito);
@@ -607,10 +607,10 @@ namespace SATLib
                 //imprime n´mero do cfe seguido do código de barras.
                 addBuffer(LigaNegrito);
                 addBuffer(LigaCondensado);
-                addBufferLine(Util.formataNumCFeEspacos(pCFe.infCFe.Id.Replace("CFe", "")));
+                addBufferLine(Util.formataNumCFeEspacos(lCFe.infCFe.Id.Replace("CFe", "")));
                 addBuffer(DesligaCondensado);
 
-                PrintBarCode128(pCFe.infCFe.Id.Replace("CFe", ""));
+                PrintBarCode128(lCFe.infCFe.Id.Replace("CFe", ""));
                 // Diacritics are removed before encoding so the text fits the IBM437 bytes sent to
                 // the printer.
                 PrintQrCode(Util.RemoveDiacritics(pQrCodeVenda), 1);
@@ -668,8 +668,8 @@ namespace SATLib
         {
             // The whole XML file is read and deserialized before anything is queued, so a bad file
             // prints nothing.
-            CFe pCFe = Util.FromXml<CFe>(Util.XmlToString(pPath));
-            imprimeCFe(pCFe);
+            CFe lCFe = Util.FromXml<CFe>(Util.XmlToString(pPath));
+            imprimeCFe(lCFe);
         }
 
 
@@ -787,23 +787,22 @@ namespace SATLib
                 pQrCode = pQrCode.Trim();
                 Log("QrCode: " + pQrCode);
 
-                // The bytes are IBM437 despite the variable name, so store_len counts encoded
-                // bytes rather than UTF-16 chars. Characters outside that code page are replaced,
-                // not rejected.
-                Encoding utf8 = Encoding.GetEncoding("IBM437");
+                // The bytes are IBM437, so store_len counts encoded bytes rather than UTF-16
+                // chars. Characters outside that code page are replaced, not rejected.
+                Encoding ibm437 = Encoding.GetEncoding("IBM437");
 
-                Byte[] unicodeBytes = utf8.GetBytes(pQrCode);
+                Byte[] bytesQrCode = ibm437.GetBytes(pQrCode);
 
-                int store_len = unicodeBytes.Length;
+                int store_len = bytesQrCode.Length;
 
                 // Sequence sent is this header, then the fixed bytes, then the two-byte
                 // little-endian length, then the data. The length must match the data bytes
                 // exactly or the printer reads the wrong amount.
                 addBuffer(new byte[] { 29, 107, 81 });
                 addBuffer(new byte[] { 0, 8, 0, 1 });
-                byte[] feed_no = InverteHexa2ByteArray(IntToHex(store_len));
-                addBuffer(feed_no);
-                addBuffer(unicodeBytes);
+                byte[] bytesTamanho = InverteHexa2ByteArray(IntToHex(store_len));
+                addBuffer(bytesTamanho);
+                addBuffer(bytesQrCode);
             }
             catch (Exception e)
             {

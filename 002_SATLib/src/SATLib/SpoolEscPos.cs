@@ -77,7 +77,7 @@ namespace SATLib
             // ISO-8859-1 maps each char 0 to 255 to the same byte value. This is what lets the raw
             // ESC/POS command chars built by IntArrayToStringCmd reach the printer unchanged. Any
             // command value above 255 would not survive this encoding.
-            Encoding encASCII = Encoding.GetEncoding("iso-8859-1");
+            Encoding encLatin1 = Encoding.GetEncoding("iso-8859-1");
             // Diacritics are stripped from the whole buffer, command bytes included, before
             // encoding. Accented literals such as "ELETRÔNICO" therefore print without their
             // accents.
@@ -87,7 +87,7 @@ namespace SATLib
             Log(buffer);
             Log("Fim da impressao");
 
-            byte[] bufferByte = encASCII.GetBytes(buffer);
+            byte[] bufferByte = encLatin1.GetBytes(buffer);
 
             RawPrinterHelper.SendBytesToPrinter(this.Porta, bufferByte);
             // The buffer is cleared after the send; a receipt that fails on the way clears it in
@@ -722,16 +722,16 @@ namespace SATLib
         {
             try
             {
-                string compare = "";
+                string comando = "";
 
                 for (int n = 0; n < pCommand.Length; n++)
                 {
                     // Each int becomes one char with the same code. Values outside the char range
                     // make Convert.ToChar throw. Values above 255 cannot be represented by the
                     // ISO-8859-1 encoding used later.
-                    compare += Convert.ToChar(pCommand[n]).ToString();
+                    comando += Convert.ToChar(pCommand[n]).ToString();
                 }
-                return compare;
+                return comando;
             }
             catch (Exception e)
             {
@@ -809,7 +809,7 @@ namespace SATLib
                 this.addBuffer(new int[] {29, 40, 107, 3, 0, 49, 67, 5}); //QR Code: Select the size of the module
                 this.addBuffer(new int[] {29, 40, 107, 3, 0, 49, 69, 48}); //QR Code: Select the error correction level
 
-                Encoding encASCII = Encoding.GetEncoding("iso-8859-1");
+                Encoding encLatin1 = Encoding.GetEncoding("iso-8859-1");
                 // The GS ( k store-data function counts pL/pH as the data length plus 3, for the
                 // bytes cn=49, fn=80 and m=48. For example, 300 characters give 303, so byte1 = 47
                 // and byte2 = 1.
@@ -820,14 +820,14 @@ namespace SATLib
                 // The header bytes go through ISO-8859-1 and back so that each byte maps
                 // one-to-one to a char. This keeps values up to 255 intact when printBuffer
                 // re-encodes the whole buffer with the same encoding.
-                string decode = encASCII.GetString(preStore);
+                string decode = encLatin1.GetString(preStore);
 
-                int[] storeQrCode_top = encASCII.GetBytes(decode).Select(x => (int) x).ToArray();
+                int[] storeQrCode_top = encLatin1.GetBytes(decode).Select(x => (int) x).ToArray();
                 this.addBuffer(storeQrCode_top);
 
                 // The payload length sent in the header is the char count. This only matches the
                 // byte count because ISO-8859-1 is single-byte per char.
-                byte[] storeQrCodes = encASCII.GetBytes(pQrCode);
+                byte[] storeQrCodes = encLatin1.GetBytes(pQrCode);
 
                 this.addBuffer(storeQrCodes.Select(x => (int)x).ToArray());
                 // fn=81 prints the QR symbol stored above. It must come after the store command,
